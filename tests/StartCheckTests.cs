@@ -68,7 +68,7 @@ public abstract class TaltatecFolder : IDisposable {
         engine.Progress = (text, value) => { lock (messages) messages.Add(text); };
         return engine;
     }
-    public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
+    public virtual void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
 }
 
 public class StartCheckTests : TaltatecFolder {
