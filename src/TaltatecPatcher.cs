@@ -47,9 +47,10 @@ public sealed class TaltatecPatchEngine {
  /// <summary>
  /// The override skips the network but still goes through UrlGuard and the size cap. Redirects are
  /// not followed, so a 3xx status fails the OK check. An unknown ContentLength (-1) passes the
- /// first check and is caught by the running total.
+ /// first check and is caught by the running total. With a sink the body is written there instead
+ /// of being held in memory, so a file larger than an array can hold is still downloaded.
  /// </summary>
- byte[] Fetch(string url,int maximum){UrlGuard(url);if(FetchOverride!=null){var mocked=FetchOverride(url);if(mocked.Length>maximum)throw new IOException("Update response too large.");return mocked;}ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;var request=(HttpWebRequest)WebRequest.Create(url);request.AllowAutoRedirect=false;request.Timeout=20000;request.ReadWriteTimeout=20000;request.UserAgent="ObreLin-Launcher/1";using(var response=(HttpWebResponse)request.GetResponse()){if(response.StatusCode!=HttpStatusCode.OK||response.ContentLength>maximum)throw new IOException("Invalid update response.");using(var stream=response.GetResponseStream())using(var ms=new MemoryStream()){var buffer=new byte[65536];int n;while((n=stream.Read(buffer,0,buffer.Length))>0){if(ms.Length+n>maximum)throw new IOException("Update response too large.");ms.Write(buffer,0,n);}return ms.ToArray();}}}
+ byte[] Fetch(string url,long maximum,Stream sink=null){UrlGuard(url);if(FetchOverride!=null){var mocked=FetchOverride(url);if(mocked.Length>maximum)throw new IOException("Update response too large.");if(sink!=null)sink.Write(mocked,0,mocked.Length);return mocked;}ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;var request=(HttpWebRequest)WebRequest.Create(url);request.AllowAutoRedirect=false;request.Timeout=20000;request.ReadWriteTimeout=20000;request.UserAgent="ObreLin-Launcher/1";using(var response=(HttpWebResponse)request.GetResponse()){if(response.StatusCode!=HttpStatusCode.OK||response.ContentLength>maximum)throw new IOException("Invalid update response.");using(var stream=response.GetResponseStream())using(var ms=new MemoryStream()){var output=sink??ms;var buffer=new byte[65536];int n;while((n=stream.Read(buffer,0,buffer.Length))>0){if(output.Length+n>maximum)throw new IOException("Update response too large.");output.Write(buffer,0,n);}return ms.ToArray();}}}
  TaltatecState State(){var state=json.Deserialize<TaltatecState>(File.ReadAllText(Path.Combine(Root,"current.json")));if(state==null||state.schema!=1||state.brand!="ObreLin")throw new IOException("This installation belongs to another realm.");VersionGuard(state.current);return state;}
  public string CurrentFolder(){return Portable?Child(Root,"payload"):Child(Root,"versions/"+State().current);}
  /// <summary>
@@ -102,7 +103,7 @@ public sealed class TaltatecPatchEngine {
     // An unchanged file is copied from the active folder and hashed as it is copied instead of
     // being downloaded.
     if(previous.TryGetValue(f.path,out old)&&old.sha256==f.sha256&&old.bytes==f.bytes){CopyChecked(oldPath,destination,f);}
-    else{var url=channel.filesBase.TrimEnd('/')+"/"+string.Join("/",Array.ConvertAll(f.path.Split('/'),Uri.EscapeDataString));var bytes=Fetch(url,(int)Math.Min(f.bytes+1,int.MaxValue));if(bytes.LongLength!=f.bytes||Hash(bytes)!=f.sha256)throw new IOException("Downloaded file checksum failed: "+f.path);File.WriteAllBytes(destination,bytes);}
+    else{var url=channel.filesBase.TrimEnd('/')+"/"+string.Join("/",Array.ConvertAll(f.path.Split('/'),Uri.EscapeDataString));using(var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None))Fetch(url,f.bytes+1,output);if(new FileInfo(destination).Length!=f.bytes||FileHash(destination)!=f.sha256)throw new IOException("Downloaded file checksum failed: "+f.path);}
     var value=Interlocked.Increment(ref done);if(value%256==0||value==next.files.Length)Progress("กำลังจัดไฟล์แพตช์ "+value.ToString("N0")+" / "+next.files.Length.ToString("N0"),(int)((long)value*100/next.files.Length));
    });
   }catch(AggregateException e){throw new IOException(e.Flatten().InnerExceptions[0].Message,e);}
