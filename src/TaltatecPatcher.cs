@@ -114,9 +114,10 @@ public sealed class TaltatecPatchEngine {
  /// </summary>
  void Activate(TaltatecState state){var current=Path.Combine(Root,"current.json");var temp=Path.Combine(Root,"current-"+Guid.NewGuid().ToString("N")+".tmp");File.WriteAllText(temp,json.Serialize(state),new UTF8Encoding(false));File.Replace(temp,current,Path.Combine(Root,"activation-"+Guid.NewGuid().ToString("N")+".bak"));}
  /// <summary>
- /// Current and previous are swapped, so a second rollback returns to the newer version.
+ /// Current and previous are swapped, so a second rollback returns to the newer version. The state
+ /// is read under the lock, so a patch that another launcher finished first is not dropped.
  /// </summary>
- public void Rollback(){Ready=false;Realm();var state=State();if(Running())throw new IOException("Close the game before rollback.");VersionGuard(state.previous);using(var gate=new FileStream(Path.Combine(Root,".patch-lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){var previous=Child(Root,"versions/"+state.previous);var manifest=Installed(previous,state.previous);VerifyRows(previous,manifest,true);var swap=state.current;state.current=state.previous;state.previous=swap;Activate(state);Version=state.current;Ready=true;Progress("ย้อนกลับรุ่นที่ตรวจครบแล้ว",100);}}
+ public void Rollback(){Ready=false;Realm();if(Running())throw new IOException("Close the game before rollback.");using(var gate=new FileStream(Path.Combine(Root,".patch-lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){var state=State();VersionGuard(state.previous);var previous=Child(Root,"versions/"+state.previous);var manifest=Installed(previous,state.previous);VerifyRows(previous,manifest,true);var swap=state.current;state.current=state.previous;state.previous=swap;Activate(state);Version=state.current;Ready=true;Progress("ย้อนกลับรุ่นที่ตรวจครบแล้ว",100);}}
  /// <summary>
  /// Before launch, only the four required files are rehashed.
  /// </summary>
