@@ -122,7 +122,7 @@ public sealed class TaltatecWindow : Form {
         using(Font f=new Font("Leelawadee UI",12f)) using(var b=new SolidBrush(Color.FromArgb(236,228,245))) g.DrawString("ออกเดินทาง สร้างมิตรภาพ และเขียนตำนานของคุณ",f,b,49f,505f);
         // 32 sparkles drift at one of three speeds, chosen by i%3, and wrap around the client area
         // with modulo.
-        for(int i=0;i<32;i++){float x=(i*117+frame*(.14f+(i%3)*.06f))%ClientSize.Width,y=(i*79+ClientSize.Height-frame*.16f)%ClientSize.Height;using(Pen p=new Pen(Color.FromArgb(75+(i%4)*35,255,225,166),1.2f)){g.DrawLine(p,x-3,y,x+3,y);g.DrawLine(p,x,y-3,x,y+3);}}
+        for(int i=0;i<32;i++){float x=(i*117+frame*(.14f+(i%3)*.06f))%ClientSize.Width,y=((i*79-frame*.16f)%ClientSize.Height+ClientSize.Height)%ClientSize.Height;using(Pen p=new Pen(Color.FromArgb(75+(i%4)*35,255,225,166),1.2f)){g.DrawLine(p,x-3,y,x+3,y);g.DrawLine(p,x,y-3,x,y+3);}}
     }
     /// <summary>
     /// Called from worker threads, so the update is marshalled to the UI thread and the value is
