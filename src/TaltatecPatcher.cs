@@ -123,6 +123,6 @@ public sealed class TaltatecPatchEngine {
  /// </summary>
  public void Launch(){if(!Ready||Running())throw new IOException("Wait for patch verification before entering the game.");Realm();VerifyRows(CurrentFolder(),CurrentManifest(),false);var exe=Child(CurrentFolder(),"InfinityRO.exe");
   // Under Mono on Linux a file that a patch copied or downloaded has no execute permission.
-  if(Path.DirectorySeparatorChar=='/')using(var mode=Process.Start("chmod","+x \""+exe+"\""))mode.WaitForExit();
+  if(Path.DirectorySeparatorChar=='/')using(var chmod=Process.Start("chmod","+x \""+exe+"\""))chmod.WaitForExit();
   var start=new ProcessStartInfo(exe){WorkingDirectory=CurrentFolder(),Arguments="--realm-file \""+Path.Combine(Root,"realm.json")+"\" -screen-fullscreen 0 -screen-width 1600 -screen-height 900",UseShellExecute=false};Process.Start(start);}
 }

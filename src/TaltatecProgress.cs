@@ -1,8 +1,5 @@
 using System;
 using System.Drawing;
-using System.IO.Compression;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 public sealed class TaltatecProgress : Control {
